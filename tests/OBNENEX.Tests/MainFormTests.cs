@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
@@ -81,8 +82,9 @@ public sealed class MainFormTests : IDisposable
     public void LinkPolicyKeepsObnenexHttpsInTheApp()
     {
         using MainForm form = ShowUntilConnectionProblem();
+        CoreWebView2 core = Find<WebView2>(form).CoreWebView2;
         var cancels = new List<bool>();
-        Find<WebView2>(form).CoreWebView2.NavigationStarting += (_, eventArgs) => cancels.Add(eventArgs.Cancel);
+        core.NavigationStarting += (_, eventArgs) => cancels.Add(eventArgs.Cancel);
         string[] addresses =
         {
             "https://www.obnenex.example/agenda", "HTTPS://OBNENEX.Example/", "http://www.obnenex.example/",
@@ -92,7 +94,7 @@ public sealed class MainFormTests : IDisposable
 
         foreach (string address in addresses)
         {
-            Find<WebView2>(form).CoreWebView2.Navigate(address);
+            core.Navigate(address);
         }
 
         Assert.Equal(new[] { false, false, true, true, true, true, true, false }, cancels);
