@@ -205,7 +205,12 @@ public sealed class MainForm : Form
         retryButton.Visible = false;
         statusPanel.Visible = true;
         statusPanel.BringToFront();
-        webView.CoreWebView2?.Navigate(AppUri.AbsoluteUri);
+        if (webView.CoreWebView2 == null)
+        {
+            return InitializeAsync();
+        }
+
+        webView.CoreWebView2.Navigate(AppUri.AbsoluteUri);
         return Task.CompletedTask;
     }
 

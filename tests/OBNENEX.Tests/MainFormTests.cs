@@ -61,6 +61,24 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void RetryAfterAFailedStartStartsTheBrowser()
+    {
+        // A file where the profile folder must go: the browser fails to start.
+        string blocker = Path.Combine(folder, "blocker");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(blocker, "");
+        SetVariable("OBNENEX_USER_DATA_FOLDER", Path.Combine(blocker, "profile"));
+        using MainForm form = ShowUntilConnectionProblem();
+        File.Delete(blocker);
+
+        Find<Button>(form).PerformClick();
+        PumpUntil(() => Find<Button>(form).Visible);
+
+        Assert.NotNull(Find<WebView2>(form).CoreWebView2);
+        Assert.Equal(new Uri(AppAddress), Find<WebView2>(form).Source);
+    }
+
+    [Fact]
     public void MissingRuntimeOffersTheDownloadAndReportsIt()
     {
         string result = Path.Combine(folder, "result.txt");
